@@ -12,7 +12,7 @@ namespace WinampAudioWatchdog.Tests
     {
         private static readonly string DeviceFile = Path.Combine(Path.GetTempPath(), "audio-output.raw");
 
-        private static byte[] Floats(params float[] samples)
+        internal static byte[] Floats(params float[] samples)
         {
             var bytes = new byte[samples.Length * 4];
             Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);

@@ -40,9 +40,7 @@ namespace WinampAudioWatchdog.Tests
             string clip = Path.Combine(_dir, "clip.raw");
             var samples = new float[8];
             Array.Fill(samples, sample);
-            var bytes = new byte[32];
-            Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
-            File.WriteAllBytes(clip, bytes);
+            File.WriteAllBytes(clip, AudioLevelMonitorTests.Floats(samples));
 
             string winamp = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/winamp"));
             return new WatchdogConfig
