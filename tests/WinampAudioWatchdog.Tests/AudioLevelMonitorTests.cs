@@ -10,7 +10,7 @@ namespace WinampAudioWatchdog.Tests
 {
     public class AudioLevelMonitorTests
     {
-        private static readonly string DeviceFile = Path.Combine(Path.GetTempPath(), "audio-output.raw");
+        internal static readonly string DeviceFile = Path.Combine(Path.GetTempPath(), "audio-output.raw");
 
         internal static byte[] Floats(params float[] samples)
         {

@@ -124,7 +124,7 @@ namespace WinampAudioWatchdog.Tests
             if (_program is { HasExited: false })
                 _program.Kill(entireProcessTree: true);
             KillPlayers();
-            File.Delete(Path.Combine(Path.GetTempPath(), "audio-output.raw"));
+            File.Delete(AudioLevelMonitorTests.DeviceFile);
             Directory.Delete(_dir, recursive: true);
         }
     }
