@@ -357,7 +357,15 @@ namespace WinampAudioWatchdog
             if (cfg.StartWinampOnLaunchIfMissing && !WinampControl.IsRunning())
             {
                 Logger.Log("Winamp is not running on launch.");
-                RestartWinamp(cfg, "startup missing process");
+                try
+                {
+                    RestartWinamp(cfg, "startup missing process");
+                }
+                catch (Exception ex)
+                {
+                    // A failed start is logged as in the loop below, which then tries again.
+                    Logger.Log("Cannot start Winamp on launch: " + ex.Message);
+                }
             }
 
             // MinValue means no cooldown is active and makes the first pass run a healthcheck at

@@ -97,6 +97,18 @@ namespace WinampAudioWatchdog.Tests
         }
 
         [Fact]
+        public void KeepsRunningAndRetriesWhenThePlayerPathIsMissing()
+        {
+            var cfg = Config(0f);
+            cfg.WinampPath = Path.Combine(_dir, "no-player");
+            Start(cfg);
+
+            WaitFor("Cannot start Winamp on launch: Winamp executable not found");
+            WaitFor("Winamp process is not running.");
+            WaitFor("Main loop error: Winamp executable not found");
+        }
+
+        [Fact]
         public void PlaysTheClipInAFolderWithASpace_RestartsAfterFailedStreamChecks_StopsOnCtrlC()
         {
             var cfg = Config(0.5f);
