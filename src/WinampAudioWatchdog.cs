@@ -273,10 +273,19 @@ namespace WinampAudioWatchdog
                 var deadline = DateTime.UtcNow.AddSeconds(Math.Min(4, cfg.StreamHealthcheckTimeoutSeconds));
 
                 // Reading stops at 4096 bytes or after min(4, timeout) seconds, whichever comes
-                // first. Any single byte counts as success.
+                // first. Any single byte counts as success, even when a later read runs into the
+                // timeout.
                 while (DateTime.UtcNow < deadline && total < buf.Length)
                 {
-                    int read = await stream.ReadAsync(buf.AsMemory(), timeoutCts.Token);
+                    int read;
+                    try
+                    {
+                        read = await stream.ReadAsync(buf.AsMemory(), timeoutCts.Token);
+                    }
+                    catch (OperationCanceledException) when (total > 0)
+                    {
+                        break;
+                    }
                     // A zero read means the server closed the body. If nothing came before that,
                     // the check fails below.
                     if (read <= 0) break;
