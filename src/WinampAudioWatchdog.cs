@@ -29,7 +29,7 @@ namespace WinampAudioWatchdog
         public int StreamHealthcheckTimeoutSeconds { get; set; } = 8;
         public int StreamHealthcheckFailThreshold { get; set; } = 3;
 
-        // Alarmhoz nem csak Winamp nullázódj, hanem riasztés írjon logba / stdout-ba.
+        // Alarmhoz nem csak Winamp nullázódjon, hanem riasztás írjon logba / stdout-ba.
         public int AlarmAfterRestarts { get; set; } = 3;
         public int RestartWindowMinutes { get; set; } = 10;
         public bool StartWinampOnLaunchIfMissing { get; set; } = true;
@@ -116,7 +116,7 @@ namespace WinampAudioWatchdog
             }
             else
             {
-                // Ritka eset: biztonságos, de pontatlan fallback. Winampnál nagyegyszerűséggel fut float32/pcm16 a loopbackon.
+                // Ritka eset: biztonságos, de pontatlan fallback. Winampnál nagy valószínűséggel fut float32/pcm16 a loopbackon.
                 int samples = bytesRecorded / 4;
                 for (int i = 0; i < samples; i++)
                 {
